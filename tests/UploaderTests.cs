@@ -12,7 +12,10 @@ namespace RenviRen.Tests {
     // One class, so the tests that change Settings.Default run one after another.
     public class UploaderTests {
         const string Service = "http://localhost:18085/";
-        static readonly HttpListener Server = UploadServer.Start("http://*:18085/");
+
+        static UploaderTests() {
+            UploadServer.Start("http://*:18085/");
+        }
 
         static Uploader NewUploader(byte[] image) {
             Uploader uploader = new Uploader();
