@@ -11,7 +11,8 @@ using RenviRen.Properties;
 namespace RenviRen {
     /// <summary>
     /// Runs one upload on a background thread and reports progress and status through events raised
-    /// on that thread, so UI handlers need to marshal back to the form thread.
+    /// on that thread (Uploading on the caller's), so UI handlers need to marshal back to the form
+    /// thread.
     /// </summary>
     public class Uploader {
         event EventHandler onProgressChanged;
@@ -82,6 +83,7 @@ namespace RenviRen {
             if (this.Status == UploaderStatus.Uploading) {
                 throw new InvalidOperationException("Can not call BeginUpload while Uploader.Status == Uploading");
             }
+            this.Status = UploaderStatus.Uploading;
             thread = new Thread(new ThreadStart(Upload));
             // A background thread lets the process exit without waiting for an upload to finish.
             thread.IsBackground = true;
@@ -96,6 +98,8 @@ namespace RenviRen {
                         this.oRequest.Abort();
                     }
                     this.thread.Abort();
+                    // The aborted thread's catch sets Error, so Stop is set only once it has ended.
+                    this.thread.Join();
 
                     // Progress is reset before Status, so a StatusChanged handler already sees
                     // zero progress.
@@ -167,8 +171,9 @@ namespace RenviRen {
             string endStr = CrLf;
             endStr += string.Format("--{0}--{1}", boundary, CrLf);
             byte[] buf2 = Encoding.UTF8.GetBytes(endStr);
-            // The length is fixed before the stream is opened, so mem.Length must equal the number
-            // of bytes the loop reads from SourceStream, starting from position zero.
+            // The length is fixed before the stream is opened, and the loop reads all mem.Length
+            // bytes of SourceStream from position zero.
+            mem.Position = 0;
             oRequest.ContentLength = buffer.Length  + mem.Length + buf2.Length;
             int req_len = (int)oRequest.ContentLength;
             int togo_size = 0;
@@ -193,13 +198,16 @@ namespace RenviRen {
             stream.Write(buf2, 0, buf2.Length);
             togo_size += buf2.Length;
 
-            this.Progress = Convert.ToInt32(100 * togo_size / req_len);
+            this.Progress = Convert.ToInt32(100.0 * togo_size / req_len);
 
             
             // Closing the request stream completes the body before the response is requested.
             stream.Close();
-            string res = new StreamReader(oRequest.GetResponse().GetResponseStream()).ReadToEnd();
-            return res;
+            using (WebResponse response = oRequest.GetResponse())
+            using (StreamReader reader = new StreamReader(response.GetResponseStream())) {
+                string res = reader.ReadToEnd();
+                return res;
+            }
         }
     }
     /// <summary>

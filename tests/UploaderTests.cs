@@ -27,16 +27,22 @@ namespace RenviRen.Tests {
 
         static UploaderStatus Finish(Uploader uploader) {
             uploader.BeginUpload();
-            SpinWait.SpinUntil(() => uploader.Status == UploaderStatus.Success || uploader.Status == UploaderStatus.Error, 20000);
+            SpinWait.SpinUntil(() => uploader.Status == UploaderStatus.Success || uploader.Status == UploaderStatus.Error, 60000);
             return uploader.Status;
         }
 
         [Fact]
         public void Upload_ShowsAddressThatServesTheImage() {
-            byte[] image = new byte[100000];
+            // Over 21.4 MB, 100 times the byte count overflows an int.
+            byte[] image = new byte[22000000];
             new Random(1).NextBytes(image);
             Uploader uploader = NewUploader(image);
+            // A stream that the caller has just written stands at its end.
+            uploader.SourceStream.Seek(0, SeekOrigin.End);
+            int lowest = 0;
+            uploader.ProgressChanged += delegate { lowest = Math.Min(lowest, uploader.Progress); };
             Assert.Equal(UploaderStatus.Success, Finish(uploader));
+            Assert.Equal(0, lowest);
             Assert.Equal(100, uploader.Progress);
             Assert.Equal(image, new WebClient().DownloadData(uploader.ResponseURL));
         }
