@@ -21,9 +21,6 @@ namespace RenviRen {
         UploaderStatus status = UploaderStatus.Stop;
         int progress = 0;
         Thread thread;
-        public Uploader() {
-
-        }
         public string Target {
             get;
             set;
@@ -46,7 +43,7 @@ namespace RenviRen {
                     status = value;
                     // Any status other than Error clears the previous error text, so ErrorMessage
                     // is only meaningful while Status is Error.
-                    if (status != global::RenviRen.UploaderStatus.Error) {
+                    if (status != UploaderStatus.Error) {
                         this.ErrorMessage = "";
                     }
                     if (onStatusChanged != null) {
@@ -162,10 +159,9 @@ namespace RenviRen {
             // The text fields are written before the file part, so the body is fields, file
             // header, raw image bytes, then the closing boundary.
             foreach (string key in nvc.Keys) {
-                string sData = nvc[key];
                 sForm += "--" + boundary + CrLf;
                 sForm += string.Format("Content-Disposition: form-data; name=\"{0}\"; {1}", key, CrLf);
-                sForm += CrLf + sData + CrLf;
+                sForm += CrLf + nvc[key] + CrLf;
             }
             byte[] buffer = Encoding.UTF8.GetBytes(sForm + sFileForm);
             string endStr = CrLf;
@@ -182,7 +178,7 @@ namespace RenviRen {
             togo_size = buffer.Length;
             // Integer arithmetic truncates: a 300 byte header in a 10,300 byte body gives
             // 100*300/10300 = 2.
-            this.Progress = Convert.ToInt32(100 * togo_size / req_len);
+            this.Progress = 100 * togo_size / req_len;
             byte[] buf = new byte[1024];
             while (true) {
                 // A zero-byte read marks the end of the image.
@@ -205,8 +201,7 @@ namespace RenviRen {
             stream.Close();
             using (WebResponse response = oRequest.GetResponse())
             using (StreamReader reader = new StreamReader(response.GetResponseStream())) {
-                string res = reader.ReadToEnd();
-                return res;
+                return reader.ReadToEnd();
             }
         }
     }
