@@ -166,35 +166,35 @@ namespace RenviRen {
             byte[] buffer = Encoding.UTF8.GetBytes(sForm + sFileForm);
             string endStr = CrLf;
             endStr += string.Format("--{0}--{1}", boundary, CrLf);
-            byte[] buf2 = Encoding.UTF8.GetBytes(endStr);
+            byte[] endBuffer = Encoding.UTF8.GetBytes(endStr);
             // The length is fixed before the stream is opened, and the loop reads all mem.Length
             // bytes of SourceStream from position zero.
             mem.Position = 0;
-            oRequest.ContentLength = buffer.Length  + mem.Length + buf2.Length;
+            oRequest.ContentLength = buffer.Length  + mem.Length + endBuffer.Length;
             int req_len = (int)oRequest.ContentLength;
-            int togo_size = 0;
+            int sent_size = 0;
             Stream stream = oRequest.GetRequestStream();
             stream.Write(buffer, 0, buffer.Length);
-            togo_size = buffer.Length;
+            sent_size = buffer.Length;
             // Integer arithmetic truncates: a 300 byte header in a 10,300 byte body gives
             // 100*300/10300 = 2.
-            this.Progress = 100 * togo_size / req_len;
+            this.Progress = 100 * sent_size / req_len;
             byte[] buf = new byte[1024];
             while (true) {
                 // A zero-byte read marks the end of the image.
                 int size = this.SourceStream.Read(buf, 0, buf.Length);
                 if (size == 0) break;
                 stream.Write(buf, 0, size);
-                togo_size += size;
+                sent_size += size;
                 Thread.Sleep(1);
-                // Floating-point here avoids overflowing 100*togo_size as int for bodies over
+                // Floating-point here avoids overflowing 100*sent_size as int for bodies over
                 // about 21 MB.
-                this.Progress = Convert.ToInt32(100.0 * togo_size / req_len);
+                this.Progress = Convert.ToInt32(100.0 * sent_size / req_len);
             }
-            stream.Write(buf2, 0, buf2.Length);
-            togo_size += buf2.Length;
+            stream.Write(endBuffer, 0, endBuffer.Length);
+            sent_size += endBuffer.Length;
 
-            this.Progress = Convert.ToInt32(100.0 * togo_size / req_len);
+            this.Progress = Convert.ToInt32(100.0 * sent_size / req_len);
 
             
             // Closing the request stream completes the body before the response is requested.
